@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using LibreViewMASMonitor.Models;
+
+namespace LibreViewMASMonitor.Services
+{
+    public class ServicesNamesListSanitizer : IListSanitizer<string>
+    {
+        /// <summary>
+        /// Matches against values, not keys, so "adcmald" is rejected and "Meter Abstraction
+        /// Server" is accepted. The match is case-sensitive.
+        /// </summary>
+        public List<string> SanitizeList(List<string> processesNameslist) =>
+            processesNameslist.Where(pn => CytebexSoftwareModel.ServicesInclusionNames.Values.Contains(pn)).ToList();
+    }
+}
