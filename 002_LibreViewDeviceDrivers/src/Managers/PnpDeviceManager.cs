@@ -764,8 +764,8 @@ namespace LibreViewDeviceDrivers.Managers
                 try
                 {
                     // The factory may return several drivers for a type; each is tried in turn
-                    // until one reports Status.Ok.
-                    driverInstances = DriverConfiguration.DriverFactory.GetInstance((int)device.DeviceType);
+                    // until one reports Status.Success.
+                    driverInstances = Configuration.DriverConfiguration.DriverFactory.GetInstance((int)device.DeviceType);
                 }
                 catch (Exception ex)
                 {
@@ -810,7 +810,7 @@ namespace LibreViewDeviceDrivers.Managers
                             var driverTask = Task.Run(() =>
                             {
                                 status = driver.GetData(readingBuffer, deviceCommunicationCallback,
-                                    data: -1, comPort: device.ComPort);
+                                    user: -1, comPort: device.ComPort);
                             });
 
                             var driverThreadTimeoutCounter = 0;
@@ -857,7 +857,7 @@ namespace LibreViewDeviceDrivers.Managers
                         Log.Info(
                             $"{device.DeviceType} device driver task finished with status: {status}");
 
-                        if (status == Status.Ok) break;
+                        if (status == Status.Success) break;
                     }
 
                     // Success is decided by the callback reporting both a device type and a serial
