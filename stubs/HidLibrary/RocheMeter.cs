@@ -26,7 +26,7 @@ namespace HidLibrary
         private readonly List<string[]> _records = new List<string[]>();
         private readonly StringBuilder _input = new StringBuilder();
         private readonly StringBuilder _output = new StringBuilder();
-        private int _nextRecord;
+        private int _nextRecord = 1;
         private int _lastRecord;
 
         private bool IsCompactPlus => _identity["meter"] == "Compact Plus";

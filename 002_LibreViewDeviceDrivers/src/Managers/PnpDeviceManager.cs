@@ -552,8 +552,8 @@ namespace LibreViewDeviceDrivers.Managers
         #region manager methods
 
         /// <summary>
-        /// Only Cytebex devices get a worker; all others are logged and left out of the list, so
-        /// they are never run or cancelled.
+        /// Cytebex devices get a worker for the Cytebex driver; all others, the cables and meters
+        /// that the search finds in IsHcp mode, get one for the third-party drivers.
         /// </summary>
         public void RunDeviceDrivers()
         {
@@ -566,10 +566,7 @@ namespace LibreViewDeviceDrivers.Managers
                 if (device.DeviceManufacturer == DeviceManufacturer.Cytebex)
                     backgroundWorker.DoWork += CytebexDeviceDriver_DoWork;
                 else
-                {
-                    Log.Info($"Found unsupported/invalid device {device}");
-                    continue;
-                }
+                    backgroundWorker.DoWork += ThirdPartyDeviceDriver_DoWork;
 
                 backgroundWorker.RunWorkerCompleted += DeviceDriver_RunWorkerCompleted;
 
@@ -938,10 +935,7 @@ namespace LibreViewDeviceDrivers.Managers
                 if (device.DeviceManufacturer == DeviceManufacturer.Cytebex)
                     backgroundWorker.DoWork -= CytebexDeviceDriver_DoWork;
                 else
-                {
-                    Log.Info($"Found unsupported/invalid device while cancelling drivers: {device}");
-                    continue;
-                }
+                    backgroundWorker.DoWork -= ThirdPartyDeviceDriver_DoWork;
 
                 backgroundWorker.RunWorkerCompleted -= DeviceDriver_RunWorkerCompleted;
             }
