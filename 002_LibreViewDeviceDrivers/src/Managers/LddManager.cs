@@ -4,9 +4,12 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.ServiceModel;
 using System.Threading;
+using LibreViewDeviceDrivers.Configuration.CytebexSoftwareConfiguration;
 using LibreViewDeviceDrivers.Helpers;
 using LibreViewDeviceDrivers.Interfaces;
+using LibreViewDeviceDrivers.LibreViewService;
 using LibreViewDeviceDrivers.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -146,6 +149,8 @@ namespace LibreViewDeviceDrivers.Managers
                 return null;
             }
 
+            StopCytebexSoftware(manager.DeviceList);
+
             using (var dataHasBeenSet = new ManualResetEventSlim())
             {
                 manager.DataHasBeenSet += (sender, e) => dataHasBeenSet.Set();
@@ -155,6 +160,40 @@ namespace LibreViewDeviceDrivers.Managers
 
                 failure = TakeReadingsResponse.DeviceError;
                 return hasData ? manager.DeviceData : null;
+            }
+        }
+
+        /// <summary>
+        /// Asks the MAS monitor to stop the Cytebex services and processes that hold the devices
+        /// found, so that the Cytebex driver can have them. A monitor that can't be reached is
+        /// logged, and the read goes on.
+        /// </summary>
+        private static void StopCytebexSoftware(List<PnpDeviceModel> devices)
+        {
+            List<string> deviceTypes = devices.Where(d => d.DeviceManufacturer == PnpDeviceManager.DeviceManufacturer.Cytebex)
+                .Select(d => ((int)d.DeviceType).ToString()).ToList();
+            if (deviceTypes.Count == 0)
+                return;
+
+            string Request(List<CytebexSoftwareModel> software) => JsonConvert.SerializeObject(software
+                .Where(s => s.Devices != null && s.Devices.Split(',').Intersect(deviceTypes).Any())
+                .Select(s => new { s.Name, s.FriendlyName }));
+
+            try
+            {
+                using (var factory = new ChannelFactory<ILibreViewService>("LibreViewService"))
+                {
+                    ILibreViewService service = factory.CreateChannel();
+                    var response = service.StopServices(Request(CytebexSoftwareFactory.GetCytebexServices()));
+                    Log.Info($"StopServices: {response.Status}: {response.Message}");
+                    response = service.StopProcesses(Request(CytebexSoftwareFactory.GetCytebexProcesses()));
+                    Log.Info($"StopProcesses: {response.Status}: {response.Message}");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error("StopCytebexSoftware.MasMonitorFailed");
+                Log.Error($"Exception: {ex}");
             }
         }
 
