@@ -74,11 +74,11 @@ namespace LibreViewTests
         }
 
         [Fact]
-        public void LinkedRun_SeesNoCableAndReportsNoDeviceAfterTheTimeout()
+        public void LinkedRun_SeesNoCable_KeepsTheChannelAliveAndReportsNoDeviceAfterTheTimeout()
         {
             using (var gateway = new TestGateway())
             {
-                gateway.UseSearchTimeout(0);
+                gateway.UseSearchTimeout(1);
 
                 var (exitCode, _) = gateway.Run(gateway.Arguments("Linked"),
                     ("LDD_DEVICE_LIST", gateway.WriteFile("devices.txt", RocheCable)),
@@ -86,6 +86,8 @@ namespace LibreViewTests
 
                 Assert.Equal(9, exitCode);
                 Assert.Empty(gateway.Uploads());
+                // The search sends a KeepAlive each minute while it finds nothing.
+                Assert.NotNull(gateway.Message("websocket", "\"type\":\"KeepAlive\""));
                 Assert.NotNull(gateway.Message("websocket", "\"status\":\"DeviceNotFound\""));
             }
         }

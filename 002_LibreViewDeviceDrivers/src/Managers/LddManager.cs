@@ -110,7 +110,15 @@ namespace LibreViewDeviceDrivers.Managers
             {
                 Log.Error("Main.RunFailed");
                 Log.Error($"Exception: {ex}");
-                SendMessage("GatewayError", new JObject { { "error", ex.Message } });
+                try
+                {
+                    SendMessage("GatewayError", new JObject { { "error", ex.Message } });
+                }
+                catch (Exception sendException)
+                {
+                    Log.Error($"Main.ReportFailed: {sendException.Message}");
+                }
+
                 return (int)TakeReadingsResponse.UnexpectedError;
             }
             finally
