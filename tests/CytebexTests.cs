@@ -48,20 +48,13 @@ namespace LibreViewTests
             return monitor;
         }
 
-        private static Process StartNamed(string name, string folder)
-        {
-            string path = Path.Combine(folder, name);
-            File.Copy("/bin/sleep", path);
-            return Process.Start(path, "60");
-        }
-
         [Fact]
         public void LibreRead_StopsTheSoftwareThroughTheMonitor_AndUploadsTheRawReading()
         {
             using (var gateway = new TestGateway())
             {
                 Process monitor = StartMasMonitor();
-                Process software = StartNamed("adcmald", gateway.Folder);
+                Process software = MasMonitorTests.StartNamed("adcmald");
                 try
                 {
                     byte[] reading = { 0x52, 0x61, 0x77, 0x00, 0xFF, 0x10 };

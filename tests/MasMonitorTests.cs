@@ -16,7 +16,7 @@ namespace LibreViewTests
     public class MasMonitorTests
     {
         /// <summary>Starts a copy of sleep under the given process name.</summary>
-        private static Process StartNamed(string name)
+        internal static Process StartNamed(string name)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
