@@ -125,9 +125,7 @@ namespace LibreViewTests
 
         private static DataExtractionResultModel Extract(PnpDeviceManager.DeviceType deviceType, string reading)
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, reading);
-            Environment.SetEnvironmentVariable("CYTEBEX_READING_FILE", file);
+            Environment.SetEnvironmentVariable("CYTEBEX_READING_FILE", DeviceSearchTests.TempFile(reading));
             TestHelper.setDebugMode(false);
             return CytebexDriverHelper.ExtractData(new PnpDeviceModel(deviceType, "device", "", "", "", ""));
         }

@@ -33,7 +33,7 @@ USB\VID_10C4&PID_85A7\F|Verio IQ (COM4)|x
 ROOT\SYSTEM\0001|System|x
 USB\ROOT_HUB|Hub|x";
 
-        private static string TempFile(string text)
+        internal static string TempFile(string text)
         {
             string path = Path.GetTempFileName();
             File.WriteAllText(path, text);

@@ -99,12 +99,6 @@ namespace LibreViewTests
             return null;
         }
 
-        public List<string> Messages()
-        {
-            lock (_webSide.Messages)
-                return _webSide.Messages.ToList();
-        }
-
         /// <summary>
         /// The uploads the web side stored, in order.
         /// </summary>
