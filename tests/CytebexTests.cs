@@ -92,7 +92,9 @@ namespace LibreViewTests
         {
             using (var gateway = new TestGateway())
             {
+                // On a machine whose culture has another calendar, the times are still read as en-US.
                 var (exitCode, _) = gateway.Run(gateway.Arguments("Linked"),
+                    ("LANG", "th_TH.UTF-8"),
                     ("LDD_DEVICE_LIST", gateway.WriteFile("devices.txt", LibreDevice.Replace("PID_3650", "PID_3850"))),
                     ("CYTEBEX_READING_FILE", gateway.WriteFile("reading.json",
                         "{\"header\":{\"device\":{\"modelName\":\"FreeStyleInsulinX\",\"uniqueIdentifier\":\"NEO-7\"}}," +
@@ -104,6 +106,8 @@ namespace LibreViewTests
                 Assert.Equal("NEO-7", (string)upload["SerialNumber"]);
                 Assert.True((bool)upload["TimestampDiscrepancy"]);
                 Assert.Equal("01 Jan 2025 10:05 PM", (string)upload["EstimatedMeterTime"]);
+                string reading = Encoding.UTF8.GetString(Convert.FromBase64String((string)upload["DeviceData"]));
+                Assert.Equal(DateTime.Now.Year, ((DateTime)JObject.Parse(reading)["deviceSettings"]["timestamp"]).Year);
             }
         }
 

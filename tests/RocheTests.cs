@@ -73,6 +73,25 @@ namespace LibreViewTests
             }
         }
 
+        [Theory]
+        // No meter on the cable: no driver reports a device.
+        [InlineData(null)]
+        // A record the Aviva driver can't read, after it has reported the meter: no driver succeeds.
+        [InlineData("meter: Aviva\nmodel: 520\nserial: 52012345678\nunits: mg/dL\nrecord: 123 2025-01-14 08:30 00\n")]
+        public void OneTimeRun_GivesUpAfterTheAttemptsWithoutUploading(string meter)
+        {
+            using (var gateway = new TestGateway())
+            {
+                var (exitCode, _) = gateway.Run(gateway.Arguments("1-Time"),
+                    ("LDD_DEVICE_LIST", gateway.WriteFile("devices.txt", RocheCable)),
+                    ("ROCHE_METER_FILE", meter == null ? "" : gateway.WriteFile("meter.txt", meter)));
+
+                Assert.Equal(8, exitCode);
+                Assert.Empty(gateway.Uploads());
+                Assert.NotNull(gateway.Message("websocket", "\"error\":\"ThirdPartyDriver_DoWorkError.BackgroundWorkerFailed\""));
+            }
+        }
+
         [Fact]
         public void LinkedRun_SeesNoCable_KeepsTheChannelAliveAndReportsNoDeviceAfterTheTimeout()
         {

@@ -41,6 +41,11 @@ namespace HidLibrary
             IsOpen = true;
         }
 
+        public void CloseDevice()
+        {
+            IsOpen = false;
+        }
+
         /// <summary>
         /// Takes one cable command, [type, length, data...]. Types 0x04 and 0x05 pass data[1..] on
         /// to the meter; the others set up the cable and only get an answer.

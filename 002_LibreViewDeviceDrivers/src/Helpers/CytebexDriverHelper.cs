@@ -334,21 +334,11 @@ namespace LibreViewDeviceDrivers.Helpers
 
             // initialize values before reading
             _isReadComplete = false;
-            // Reset every shared field so that data, errors or delegates from an earlier call
-            // cannot satisfy this one.
+            // Reset every shared field so that data or errors from an earlier call cannot satisfy
+            // this one. The delegates stay: native code from an earlier call may still hold them.
             _readError = "";
             _readJson = null;
             _readBytes = null;
-
-            _onMeterUpdateCallback = null;
-            _onMeterAttachCallback = null;
-            _onMeterDetachCallback = null;
-            _onMeterReadCompleteCallback = null;
-
-            _deviceConnected = null;
-            _deviceDisconnected = null;
-            _readComplete = null;
-            _deviceError = null;
 
             // begin read device data logic
             Boolean didStartMas = false;
@@ -381,10 +371,10 @@ namespace LibreViewDeviceDrivers.Helpers
 
                     //when functions are called the Garbage Collector causes a crash across all drivers, so this
                     //approach is used to prevent the Garbage Collector from being called for the MeterCallback functions
-                    _deviceConnected = DeviceConnected;
-                    _deviceDisconnected = DeviceDisconnected;
-                    _readComplete = ReadComplete;
-                    _deviceError = DeviceError;
+                    _deviceConnected = _deviceConnected ?? DeviceConnected;
+                    _deviceDisconnected = _deviceDisconnected ?? DeviceDisconnected;
+                    _readComplete = _readComplete ?? ReadComplete;
+                    _deviceError = _deviceError ?? DeviceError;
 
                     // Must run after the four delegate fields are assigned, so the native side
                     // receives pointers that stay reachable.
@@ -395,15 +385,15 @@ namespace LibreViewDeviceDrivers.Helpers
                         Log.Info($"didStartMas: {didStartMas}");
                         if (!didStartMas)
                         {
-                            // The failure is logged and swallowed here. Execution then goes on to
-                            // the wait loop, which runs until its timeout unless an error callback
-                            // arrives.
+                            // The failure is logged and kept as the read error, so the wait loop
+                            // below returns it at once.
                             throw new Exception(ProcessMasError(GetLastErrorCode()));
                         }
                     }
                     catch (Exception e)
                     {
                         Log.Error($"Exception occurred while processing while processing {device.DeviceType.ToString()} driver start error: {e}");
+                        _readError = e.Message;
                     }
 
                     break;
@@ -412,10 +402,10 @@ namespace LibreViewDeviceDrivers.Helpers
 
                     Log.Info("starting a LibrePro driver...");
 
-                    _onMeterUpdateCallback = OnMeterUpdate;
-                    _onMeterAttachCallback = OnMeterAttach;
-                    _onMeterDetachCallback = OnMeterDetach;
-                    _onMeterReadCompleteCallback = OnMeterReadComplete;
+                    _onMeterUpdateCallback = _onMeterUpdateCallback ?? OnMeterUpdate;
+                    _onMeterAttachCallback = _onMeterAttachCallback ?? OnMeterAttach;
+                    _onMeterDetachCallback = _onMeterDetachCallback ?? OnMeterDetach;
+                    _onMeterReadCompleteCallback = _onMeterReadCompleteCallback ?? OnMeterReadComplete;
 
                     // here, to avoid premature garbage collection, we created the delegate objects as members of
                     // the class and pass by member variable name instead of creating a new one every time
@@ -429,9 +419,9 @@ namespace LibreViewDeviceDrivers.Helpers
 
                     Log.Info("starting a Neo driver...");
 
-                    _onMeterAttachCallback = OnMeterAttach;
-                    _onMeterDetachCallback = OnMeterDetach;
-                    _onMeterReadCompleteCallback = OnMeterReadComplete;
+                    _onMeterAttachCallback = _onMeterAttachCallback ?? OnMeterAttach;
+                    _onMeterDetachCallback = _onMeterDetachCallback ?? OnMeterDetach;
+                    _onMeterReadCompleteCallback = _onMeterReadCompleteCallback ?? OnMeterReadComplete;
 
                     InitNeoCppDriver(_onMeterAttachCallback,
                         _onMeterDetachCallback,
@@ -443,9 +433,9 @@ namespace LibreViewDeviceDrivers.Helpers
 
                     Log.Info("starting an Fsi driver...");
 
-                    _onMeterAttachCallback = OnMeterAttach;
-                    _onMeterDetachCallback = OnMeterDetach;
-                    _onMeterReadCompleteCallback = OnMeterReadComplete;
+                    _onMeterAttachCallback = _onMeterAttachCallback ?? OnMeterAttach;
+                    _onMeterDetachCallback = _onMeterDetachCallback ?? OnMeterDetach;
+                    _onMeterReadCompleteCallback = _onMeterReadCompleteCallback ?? OnMeterReadComplete;
 
                     InitAACppDriver(_onMeterAttachCallback,
                         _onMeterDetachCallback,
@@ -457,9 +447,9 @@ namespace LibreViewDeviceDrivers.Helpers
 
                     Log.Info("starting an Cytebex Legacy driver...");
 
-                    _onMeterAttachCallback = OnMeterAttach;
-                    _onMeterDetachCallback = OnMeterDetach;
-                    _onMeterReadCompleteCallback = OnMeterReadComplete;
+                    _onMeterAttachCallback = _onMeterAttachCallback ?? OnMeterAttach;
+                    _onMeterDetachCallback = _onMeterDetachCallback ?? OnMeterDetach;
+                    _onMeterReadCompleteCallback = _onMeterReadCompleteCallback ?? OnMeterReadComplete;
 
                     InitAACppDriver(_onMeterAttachCallback,
                         _onMeterDetachCallback,
@@ -547,12 +537,11 @@ namespace LibreViewDeviceDrivers.Helpers
                             CultureInfo culture = new CultureInfo("en-US");
                             string thisDateTimeFormat = "yyyy-MM-dd hh:mm:ss tt";
                             // Current local time, round-tripped through a fixed en-US 12-hour
-                            // format. This drops sub-second precision, and the parse below uses
-                            // the machine's current culture.
+                            // format. This drops sub-second precision; the parse uses en-US too.
                             string now = DateTime.Now.ToString(thisDateTimeFormat, culture);
                             Log.Info("now string is: " + now);
 
-                            DateTime dateTime = DateTime.Parse(now);
+                            DateTime dateTime = DateTime.Parse(now, culture);
 
                             // Replaces any timestamp the driver supplied with the upload time,
                             // then re-serialises the JSON so the stored payload carries it.
@@ -565,10 +554,10 @@ namespace LibreViewDeviceDrivers.Helpers
 
                             try
                             {
-                                DateTime meterTimestamp = DateTime.Parse(deviceSettings["meterTimestamp"].ToString());
+                                DateTime meterTimestamp = (DateTime)deviceSettings["meterTimestamp"];
                                 // Trimmed to whole seconds in the same way as dateTime, so the two
                                 // values compare at equal precision.
-                                meterTimestamp = DateTime.Parse(meterTimestamp.ToString(thisDateTimeFormat, culture));
+                                meterTimestamp = DateTime.Parse(meterTimestamp.ToString(thisDateTimeFormat, culture), culture);
 
                                 Log.Info($"meterTimestamp: {meterTimestamp}");
 

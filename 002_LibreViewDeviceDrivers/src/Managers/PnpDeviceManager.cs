@@ -468,8 +468,9 @@ namespace LibreViewDeviceDrivers.Managers
                     if (!deviceName.Contains("COM")) return false;
 
                     // Example: "USB SERIAL PORT (COM3)" gives "COM3". A name containing COM but no
-                    // "(COMn)" group yields an empty port while the method still returns true.
+                    // "(COMn)" group has no usable port, and the method returns false.
                     comPort = Regex.Match(deviceName, @"\((?=COM)(?<com>COM\d+)\)").Groups["com"].Value;
+                    if (comPort == string.Empty) return false;
                     break;
 
                 case DeviceType.Roche360Cable:
@@ -775,12 +776,20 @@ namespace LibreViewDeviceDrivers.Managers
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
 
+                var extractionAttemptCount = 0;
+
                 do
                 {
                     if (worker.CancellationPending)
                     {
                         e.Cancel = true;
                         return;
+                    }
+
+                    if (++extractionAttemptCount > device.MaxDataExtractionAttempts)
+                    {
+                        Log.Info("max data extraction attempts exceeded");
+                        throw new Exception("ThirdPartyDriver_DoWorkError.MaxDataExtractionAttemptsExceeded");
                     }
 
                     var status = Status.DeviceError;
@@ -801,6 +810,9 @@ namespace LibreViewDeviceDrivers.Managers
                         }
 
                         Log.Info($"starting {device.DeviceType} driver task...");
+
+                        // A driver that failed may have left partial readings; the next starts afresh.
+                        readingBuffer.Clear();
 
                         try
                         {
@@ -857,10 +869,12 @@ namespace LibreViewDeviceDrivers.Managers
                         if (status == Status.Success) break;
                     }
 
-                    // Success is decided by the callback reporting both a device type and a serial
-                    // number, not by status; if neither is reported the outer loop runs again with
-                    // no attempt limit until cancelled.
-                    if (deviceCommunicationCallback.DeviceType == DeviceType.NoDevice)
+                    // Success needs a driver that reports Status.Success, and the callback reporting
+                    // both a device type and a serial number; otherwise the outer loop runs again,
+                    // up to MaxDataExtractionAttempts passes.
+                    if (status != Status.Success)
+                        Log.Info("no driver read the device");
+                    else if (deviceCommunicationCallback.DeviceType == DeviceType.NoDevice)
                         Log.Info("the driver failed to report its deviceType");
                     else if (deviceCommunicationCallback.SerialNumber == null)
                         Log.Info("the driver failed to report its serialNumber");

@@ -39,9 +39,8 @@ namespace LibreViewDeviceDrivers.Configuration.DriverConfiguration
                 .Cast<DriverGroupModel>().Where(d => d.DeviceKey == deviceType.ToString());
 
             List<IDriver> instanceList = new List<IDriver>();
-            // Keys are split on commas with no trimming, so "a, b" yields " b" and that lookup
-            // fails.
-            var driverKeys = driverGroup.ElementAt(0).DriverKeys.Split(',');
+            // Keys are split on commas and trimmed, so "a, b" yields "a" and "b".
+            var driverKeys = driverGroup.ElementAt(0).DriverKeys.Split(',').Select(k => k.Trim());
             foreach (var driverKey in driverKeys.ToList())
             {
                 var driver = DriverFactory.GetInstance(driverKey);

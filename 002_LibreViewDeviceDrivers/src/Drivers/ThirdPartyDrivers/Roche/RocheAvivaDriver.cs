@@ -49,6 +49,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
             brironiaModel.header.device.reportSoftware = "TODO";
 
             string json;
+            HidLibrary.HidDevice device = null;
 
             try
             {
@@ -66,7 +67,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 var list = HidLibrary.HidDevices.Enumerate(idVendorAndidProduct[0], new int[] { idVendorAndidProduct[1] });
                 // When several matching cables are attached, only the first one enumerated is
                 // used.
-                var device = list.FirstOrDefault();
+                device = list.FirstOrDefault();
                 if (device is null || !device.IsConnected)
                 {
                     callback.LogMessage("Could not find the cable to connect to");
@@ -408,6 +409,11 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 // DeviceError. Entries collected up to that point are discarded.
                 callback.LogMessage(e.Message);
                 return Status.DeviceError;
+            }
+            finally
+            {
+                // The cable's handle is closed however the session ended.
+                device?.CloseDevice();
             }
 
             // The JSON is built only after the whole session has succeeded, including power-down.

@@ -53,6 +53,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
 
            // Go!
             string json = ""; 
+            HidDevice hidDevice = null;
 
             try
             {
@@ -67,7 +68,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 List<int> numbers = comPort.Split(',').Select(x => int.Parse(x, NumberStyles.HexNumber)).ToList();
 
                 // Find it  
-                var hidDevice = HidDevices.Enumerate(numbers[0], numbers[1]).FirstOrDefault();
+                hidDevice = HidDevices.Enumerate(numbers[0], numbers[1]).FirstOrDefault();
 
                 // Is the devices valid?
                 if (hidDevice == null || !hidDevice.IsConnected)
@@ -682,6 +683,11 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 // and nothing is written to buffer.
                 callback.LogMessage(e.Message);
                 return Status.DeviceError;
+            }
+            finally
+            {
+                // The cable's handle is closed however the session ended.
+                hidDevice?.CloseDevice();
             }
 
 
