@@ -693,27 +693,27 @@ namespace LibreViewDeviceDrivers.Helpers
             modelName = modelName.ToUpper();
             if (modelName.Contains("FREESTYLELITE"))
             {
-                return 40021;
+                return (int)PnpDeviceManager.DeviceTypeCytebexLegacy.FreeStyleLite;
             } 
             else if (modelName.Contains("FREESTYLEFLASH"))
             {
-                return 40022;
+                return (int)PnpDeviceManager.DeviceTypeCytebexLegacy.FreeStyleFlash;
             } 
             else if (modelName.Contains("FREESTYLEFREEDOM"))
             {
-                return 40023;
+                return (int)PnpDeviceManager.DeviceTypeCytebexLegacy.FreeStyleFreedom;
             } 
             else if (modelName.Contains("FREEDOMLITE"))
             {
-                return 40024;
+                return (int)PnpDeviceManager.DeviceTypeCytebexLegacy.FreeStyleFreedomLite;
             } 
             else if (modelName.Contains("PRECISIONXCEED"))
             {
-                return 40025;
+                return (int)PnpDeviceManager.DeviceTypeCytebexLegacy.PrecisionXceed;
             } 
             else if (modelName.Contains("FREESTYLEINSULINX"))
             {
-                return 40029;
+                return (int)PnpDeviceManager.DeviceType.Fsi;
             }
 
             // An unrecognised model keeps the id the caller already has.

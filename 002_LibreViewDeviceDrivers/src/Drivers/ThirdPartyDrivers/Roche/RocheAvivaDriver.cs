@@ -1,4 +1,5 @@
 using LibreViewDeviceDrivers.Interfaces;
+using LibreViewDeviceDrivers.Managers;
 using LibreViewDeviceDrivers.Models;
 using LibreViewDeviceDrivers.Utilities;
 using NLog;
@@ -16,7 +17,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
     class RocheAvivaDriver : IDriver
     {
         private const bool SKIP_CONTROL_SOLUTIONS = true;
-        private const int deviceId = 80009;
+        private const int deviceId = (int)PnpDeviceManager.DeviceType.AccuChekAviva;
 
         /// <summary>
         /// Returns Success only after every command sequence succeeds. Any earlier exit leaves the

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LibreViewDeviceDrivers.Interfaces;
+using LibreViewDeviceDrivers.Managers;
 using LibreViewDeviceDrivers.Models;
 using static LibreViewDeviceDrivers.Models.BrironiaModel;
 using static LibreViewDeviceDrivers.Utilities.RocheDriverUtility;
@@ -18,7 +19,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
         private const bool SKIP_CONTROL_SOLUTIONS = true;	// Control Solutions are stored in the Mag Card
 
         // deviceId, which I made up - It is in LibreView reference set.
-        const int deviceId = 80011;
+        const int deviceId = (int)PnpDeviceManager.DeviceType.AccuChekCompact;
 
         // for Roche-reader device
         const char STX = (char)0x02;
