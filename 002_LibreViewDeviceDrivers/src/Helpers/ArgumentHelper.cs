@@ -11,8 +11,7 @@ namespace LibreViewDeviceDrivers.Helpers
         {
             // Splits on every comma, so a value that contains a comma is broken into separate
             // arguments.
-            string[] args = commandArgs.Split(',');
-            return args;
+            return commandArgs.Split(',');
         }
 
         public static System.Collections.Generic.Dictionary<string, string> GetProcessedArguments(string[] parsedArgs)
@@ -38,7 +37,7 @@ namespace LibreViewDeviceDrivers.Helpers
                 // mandatoryKeys are not checked for presence.
                 foreach (var key in mandatoryKeys.Concat(optionalKeys))
                 {
-                    foreach (var arg in parsedArgs.Skip(1).ToArray())
+                    foreach (var arg in parsedArgs.Skip(1))
                     {
                         // Splits at the first colon only, so values such as URLs keep their own
                         // colons. An argument with no colon throws and is reported as malformed.

@@ -574,18 +574,13 @@ namespace LibreViewDeviceDrivers.Helpers
                                 {
                                     Log.Info($"found timestamp discrepancy... calculating estimated time");
 
-                                    /* 
-                                     * Convert to date-time instance
-                                     */
-                                    DateTime dT = System.Convert.ToDateTime(meterTimestamp);
-
                                     /*
                                      * Combine the individual information we need from
                                      * the date-time object to form date. Be sure to 
                                      * use "D2" to format the date.
                                      * see link for more info: https://stackoverflow.com/a/19875155/3827767
                                      */
-                                    string timestampDate = $"{dT.Day.ToString("D2", culture)} {dT.ToString("MMM", culture)} {dT.Year}";
+                                    string timestampDate = $"{meterTimestamp.Day.ToString("D2", culture)} {meterTimestamp.ToString("MMM", culture)} {meterTimestamp.Year}";
                                     Log.Info($"timestamp date: {timestampDate}");
 
                                     /*

@@ -18,14 +18,10 @@ namespace LibreViewDeviceDrivers.Configuration.DriverConfiguration
             if (collection == null)
                 throw new InvalidOperationException();
 
-            string _driverNamespace = collection.Namespace;
-            string _driverClass = collection.ClassName;
-
-            string className = _driverNamespace + "." + _driverClass;
+            string className = collection.Namespace + "." + collection.ClassName;
             // The type is looked up only in this assembly; a name that does not resolve gives a
             // null type and CreateInstance throws.
-            var result = (IDriver)Activator.CreateInstance(Assembly.GetExecutingAssembly().GetType(className));
-            return result;
+            return (IDriver)Activator.CreateInstance(Assembly.GetExecutingAssembly().GetType(className));
         }
 
         /// <summary>
@@ -41,7 +37,7 @@ namespace LibreViewDeviceDrivers.Configuration.DriverConfiguration
             List<IDriver> instanceList = new List<IDriver>();
             // Keys are split on commas and trimmed, so "a, b" yields "a" and "b".
             var driverKeys = driverGroup.ElementAt(0).DriverKeys.Split(',').Select(k => k.Trim());
-            foreach (var driverKey in driverKeys.ToList())
+            foreach (var driverKey in driverKeys)
             {
                 var driver = DriverFactory.GetInstance(driverKey);
                 instanceList.Add(driver);

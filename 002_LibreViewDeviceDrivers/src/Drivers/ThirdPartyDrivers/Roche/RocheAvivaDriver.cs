@@ -64,7 +64,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 // Both parts are parsed as hex, so "0A1B,0C2D" gives 0x0A1B and 0x0C2D. Parts
                 // after the second are ignored. A part that is not hex throws, and the catch below
                 // turns that into DeviceError.
-                List<int> idVendorAndidProduct = comPort.Split(',').Select(x => { return int.Parse(x, System.Globalization.NumberStyles.HexNumber); }).ToList();
+                List<int> idVendorAndidProduct = comPort.Split(',').Select(x => int.Parse(x, System.Globalization.NumberStyles.HexNumber)).ToList();
                 var list = HidLibrary.HidDevices.Enumerate(idVendorAndidProduct[0], new int[] { idVendorAndidProduct[1] });
                 // When several matching cables are attached, only the first one enumerated is
                 // used.
@@ -424,7 +424,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
             callback.LogMessage(json);
             // The bytes are appended, so anything already in the caller's buffer stays ahead of
             // the JSON.
-            buffer.AddRange(Encoding.UTF8.GetBytes(json).ToList());
+            buffer.AddRange(Encoding.UTF8.GetBytes(json));
             callback.LogMessage("Buffer Length: " + buffer.Count);
 
             return Status.Success;

@@ -116,9 +116,9 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 // Each block of bytes is one cable command; count must equal the number of blocks
                 // added so ExecuteSequence can split cmd back into them.
-                cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, (byte)0x0B });
+                cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x0B });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -190,7 +190,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                     cmd.Clear();
                     cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x3F });
                     count++;
-                    cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                    cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                     count++;
                     cmd.AddRange(new byte[] { 0x02, 0x05, 0x02, 0x00, 0x00, 0x00, 0x00 });
                     count++;
@@ -219,9 +219,9 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
 
                 count = 0;
                 cmd.Clear();
-                cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, (byte)0x0B });
+                cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x0B });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -251,7 +251,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x49 });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -299,7 +299,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 cmd.AddRange(new byte[] { 0x05, 0x04, 0x00, 0x43, 0x20, 0x34 });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -334,7 +334,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 cmd.AddRange(new byte[] { 0x05, 0x04, 0x00, 0x43, 0x20, 0x33 });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -371,7 +371,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 cmd.AddRange(new byte[] { 0x05, 0x04, 0x00, 0x53, 0x20, 0x33 });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -406,7 +406,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 cmd.Clear();
                 cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x60 });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -468,7 +468,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                         cmd.AddRange(new byte[] { 0x05, 0x08, 0x00, 0x61, 0x20, 0x31, 0x20, x1, x2, x3 });
                     }
                     count++;
-                    cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                    cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                     count++;
                     cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                     count++;
@@ -667,7 +667,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 // yields a successful upload.
                 cmd.AddRange(new byte[] { 0x05, 0x02, 0x00, 0x1D });
                 count++;
-                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, (byte)0x0D });
+                cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
                 count++;
                 cmd.AddRange(new byte[] { 0x02, 0x05, 0x01, 0x01, 0x06, 0x00, 0x00 });
                 count++;
@@ -706,7 +706,7 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
 
             // The JSON is appended as UTF-8 bytes to the caller's list, which keeps any bytes
             // already in it.
-            buffer.AddRange(Encoding.UTF8.GetBytes(json).ToList());
+            buffer.AddRange(Encoding.UTF8.GetBytes(json));
             callback.LogMessage("Buffer Length: " + buffer.Count);
 
             return Status.Success;
