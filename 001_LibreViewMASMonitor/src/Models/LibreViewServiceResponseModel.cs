@@ -12,11 +12,11 @@ namespace LibreViewMASMonitor.Models
         {
         }
 
-        public LibreViewServiceResponseModel(ServiceResponseCode crStatus, string crMessage, object crResult)
+        public LibreViewServiceResponseModel(ServiceResponseCode status, string message, object result)
         {
-            Status = crStatus;
-            Message = crMessage;
-            Result = crResult;
+            Status = status;
+            Message = message;
+            Result = result;
         }
 
         [DataMember]

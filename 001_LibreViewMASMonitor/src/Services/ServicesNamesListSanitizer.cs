@@ -11,7 +11,7 @@ namespace LibreViewMASMonitor.Services
         /// Matches against values, not keys, so "adcmald" is rejected and "Meter Abstraction
         /// Server" is accepted. The match is case-sensitive.
         /// </summary>
-        public List<string> SanitizeList(List<string> processesNameslist) =>
-            processesNameslist.Where(pn => CytebexSoftwareModel.ServicesInclusionNames.Values.Contains(pn)).ToList();
+        public List<string> SanitizeList(List<string> servicesNamesList) =>
+            servicesNamesList.Where(serviceName => CytebexSoftwareModel.ServicesInclusionNames.Values.Contains(serviceName)).ToList();
     }
 }

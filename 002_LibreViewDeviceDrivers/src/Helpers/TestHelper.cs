@@ -25,11 +25,11 @@ namespace LibreViewDeviceDrivers.Helpers
         {
             string testError = checkError(testOption);
             // The payload holds only the "error" field, whose value always comes from checkError.
-            JObject a = new JObject
+            JObject payload = new JObject
             {
                 { "error", testError }
             };
-            WebsocketHelper.SendMessage(ws, "GatewayError", "testingLDD", "testingLDD", "testingLDD", a);
+            WebsocketHelper.SendMessage(ws, "GatewayError", "testingLDD", "testingLDD", "testingLDD", payload);
         }
 
         /// <summary>
@@ -39,11 +39,11 @@ namespace LibreViewDeviceDrivers.Helpers
         public static void SendTestError(IWebProxy proxy, int testOption)
         {
             string testError = checkError(testOption);
-            JObject a = new JObject
+            JObject payload = new JObject
             {
                 { "error", testError }
             };
-            LongPollHelper.SendMessage(proxy, "GatewayError", "testingLDD", "testingLDD", "testingLDD", a);
+            LongPollHelper.SendMessage(proxy, "GatewayError", "testingLDD", "testingLDD", "testingLDD", payload);
         }
 
         private static string checkError(int errorCode)

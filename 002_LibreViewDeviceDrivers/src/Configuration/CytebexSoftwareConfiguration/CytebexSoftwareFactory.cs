@@ -12,10 +12,10 @@ namespace LibreViewDeviceDrivers.Configuration.CytebexSoftwareConfiguration
         /// </summary>
         public static List<CytebexSoftwareModel> GetCytebexServices()
         {
-            var devicesSection =
+            var softwareSection =
                 ConfigurationManager.GetSection("softwareConfiguration") as CytebexSoftwareConfigurationModel;
 
-            return devicesSection?.ServiceCollection.Cast<CytebexSoftwareModel>().ToList();
+            return softwareSection?.ServiceCollection.Cast<CytebexSoftwareModel>().ToList();
         }
         /// <summary>
         /// Reads the same section as the services lookup; null means no section, an empty list
@@ -23,10 +23,10 @@ namespace LibreViewDeviceDrivers.Configuration.CytebexSoftwareConfiguration
         /// </summary>
         public static List<CytebexSoftwareModel> GetCytebexProcesses()
         {
-            var devicesSection =
+            var softwareSection =
                 ConfigurationManager.GetSection("softwareConfiguration") as CytebexSoftwareConfigurationModel;
 
-            return devicesSection?.ProcessCollection.Cast<CytebexSoftwareModel>().ToList();
+            return softwareSection?.ProcessCollection.Cast<CytebexSoftwareModel>().ToList();
         }
     }
 }

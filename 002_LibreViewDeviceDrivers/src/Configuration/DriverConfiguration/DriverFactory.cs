@@ -14,11 +14,11 @@ namespace LibreViewDeviceDrivers.Configuration.DriverConfiguration
             var driverConfiguration = ConfigurationManager.GetSection("driverConfiguration") as DriverConfigurationModel;
             // ElementAt(0) throws when no entry matches, so the null check below only catches a
             // missing section.
-            var collection = driverConfiguration?.DriverCollection.Cast<DriverModel>().Where(x => x.DeviceKey == deviceType).ElementAt(0);
-            if (collection == null)
+            var driverModel = driverConfiguration?.DriverCollection.Cast<DriverModel>().Where(x => x.DeviceKey == deviceType).ElementAt(0);
+            if (driverModel == null)
                 throw new InvalidOperationException();
 
-            string className = collection.Namespace + "." + collection.ClassName;
+            string className = driverModel.Namespace + "." + driverModel.ClassName;
             // The type is looked up only in this assembly; a name that does not resolve gives a
             // null type and CreateInstance throws.
             return (IDriver)Activator.CreateInstance(Assembly.GetExecutingAssembly().GetType(className));

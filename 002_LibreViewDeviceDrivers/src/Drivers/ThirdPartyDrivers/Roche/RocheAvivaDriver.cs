@@ -306,14 +306,14 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                         string hour = time.Substring(0, 2);
                         string minute = time.Substring(2, 2);
 
-                        BrironiaModel.BloodGlucoseEntry bloodGlucoseEntry1 = new BrironiaModel.BloodGlucoseEntry();
+                        BrironiaModel.BloodGlucoseEntry bloodGlucoseEntry = new BrironiaModel.BloodGlucoseEntry();
                         // The date is read as YYMMDD and the time as HHMM. The century is always
                         // fixed at 20 and the seconds at 00. No time zone is attached.
-                        bloodGlucoseEntry1.timeStamp = string.Format("20{0}-{1}-{2}T{3}:{4}:00", year, month, day, hour, minute);
+                        bloodGlucoseEntry.timeStamp = string.Format("20{0}-{1}-{2}T{3}:{4}:00", year, month, day, hour, minute);
                         // The value is stored as mg/dL, matching the UOM set on the model. Text
                         // that is not an integer throws and the whole download fails.
-                        bloodGlucoseEntry1.valueInMgPerDl = int.Parse(value);
-                        brironiaModel.measurementLog.bloodGlucoseEntries.Add(bloodGlucoseEntry1);
+                        bloodGlucoseEntry.valueInMgPerDl = int.Parse(value);
+                        brironiaModel.measurementLog.bloodGlucoseEntries.Add(bloodGlucoseEntry);
                     }
 
                     // Record 1 has already been read by the request above, so counting starts at 2
@@ -361,10 +361,10 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                             string hour = time.Substring(0, 2);
                             string minute = time.Substring(2, 2);
 
-                            BrironiaModel.BloodGlucoseEntry bloodGlucoseEntry1 = new BrironiaModel.BloodGlucoseEntry();
-                            bloodGlucoseEntry1.timeStamp = string.Format("20{0}-{1}-{2}T{3}:{4}:00", year, month, day, hour, minute);
-                            bloodGlucoseEntry1.valueInMgPerDl = int.Parse(value);
-                            brironiaModel.measurementLog.bloodGlucoseEntries.Add(bloodGlucoseEntry1);
+                            BrironiaModel.BloodGlucoseEntry bloodGlucoseEntry = new BrironiaModel.BloodGlucoseEntry();
+                            bloodGlucoseEntry.timeStamp = string.Format("20{0}-{1}-{2}T{3}:{4}:00", year, month, day, hour, minute);
+                            bloodGlucoseEntry.valueInMgPerDl = int.Parse(value);
+                            brironiaModel.measurementLog.bloodGlucoseEntries.Add(bloodGlucoseEntry);
                         }
 
                     }

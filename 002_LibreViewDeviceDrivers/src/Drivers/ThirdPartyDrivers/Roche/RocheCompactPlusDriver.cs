@@ -437,14 +437,14 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                 // These are the ASCII digits of the count as the meter sends them, used as is in
                 // the read command, so numberRecords must be at least four characters long or
                 // indexing throws and the catch returns DeviceError.
-                byte x1 = (byte)numberRecords[1];
-                byte x2 = (byte)numberRecords[2];
-                byte x3 = (byte)numberRecords[3];
+                byte hundredsDigit = (byte)numberRecords[1];
+                byte tensDigit = (byte)numberRecords[2];
+                byte onesDigit = (byte)numberRecords[3];
                 // int.Parse accepts leading spaces or zeros here, so a padded count such as " 42"
-                // still parses to 42 while x1..x3 keep the raw characters.
-                int num = int.Parse(numberRecords);
+                // still parses to 42 while the three digits keep the raw characters.
+                int recordCount = int.Parse(numberRecords);
 
-                if (num > 0)
+                if (recordCount > 0)
                 {
                     //-----------------------------------------------------
                     callback.LogMessage("Read first record...");
@@ -453,19 +453,19 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
                     cmd.Clear();
                     // The record count is sent as ASCII digits with no leading zeros, so the
                     // second byte of the command (the length) grows by one per digit: 0x06 for one
-                    // digit, 0x07 for two, 0x08 for three. For example a count of 42 sends x2, x3,
-                    // the characters '4' and '2'.
-                    if (num < 10)
+                    // digit, 0x07 for two, 0x08 for three. For example a count of 42 sends tensDigit
+                    // and onesDigit, the characters '4' and '2'.
+                    if (recordCount < 10)
                     {
-                        cmd.AddRange(new byte[] { 0x05, 0x06, 0x00, 0x61, 0x20, 0x31, 0x20, x3 });
+                        cmd.AddRange(new byte[] { 0x05, 0x06, 0x00, 0x61, 0x20, 0x31, 0x20, onesDigit });
                     }
-                    else if (num < 100)
+                    else if (recordCount < 100)
                     {
-                        cmd.AddRange(new byte[] { 0x05, 0x07, 0x00, 0x61, 0x20, 0x31, 0x20, x2, x3 });
+                        cmd.AddRange(new byte[] { 0x05, 0x07, 0x00, 0x61, 0x20, 0x31, 0x20, tensDigit, onesDigit });
                     }
                     else
                     {
-                        cmd.AddRange(new byte[] { 0x05, 0x08, 0x00, 0x61, 0x20, 0x31, 0x20, x1, x2, x3 });
+                        cmd.AddRange(new byte[] { 0x05, 0x08, 0x00, 0x61, 0x20, 0x31, 0x20, hundredsDigit, tensDigit, onesDigit });
                     }
                     count++;
                     cmd.AddRange(new byte[] { 0x04, 0x02, 0x00, 0x0D });
@@ -551,8 +551,8 @@ namespace LibreViewDeviceDrivers.Drivers.ThirdPartyDrivers.Roche
 
                     // The first record is read with the indexed command above; every later one is
                     // pulled one at a time by acknowledging the previous record, so the loop runs
-                    // num - 1 more times and records arrive in meter order.
-                    for (int i = 2; i <= num; i++)
+                    // recordCount - 1 more times and records arrive in meter order.
+                    for (int i = 2; i <= recordCount; i++)
                     {
                         //-----------------------------------------------------
                         callback.LogMessage("Read next record...");
